@@ -1,0 +1,73 @@
+using System;
+using System.Text;
+using System.Security.Cryptography;
+
+namespace Jaldavan.Security
+{
+    /// <summary>
+    /// Builds random passwords from a chosen character set.
+    /// </summary>
+    public static class パスワード生成
+    {
+
+        /// <summary>
+        /// 指定された桁数のパスワードを、a-zA-Z0-9で作成します
+        /// </summary>
+        /// <param name="桁数">作成するパスワードの桁数、1以上</param>
+        /// <returns>作成されたパスワード</returns>
+        public static string GetPassword(int 桁数)
+        {
+            // 生成に使う文字列
+            string charpool = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
+            // The default set has 62 characters.
+            return パスワード生成.GetPassword(桁数, charpool);
+        }
+
+        /// <summary>
+        /// 指定された桁数のパスワードを指定された文字列で作成します
+        /// </summary>
+        /// <param name="桁数">作成するパスワードの桁数、1以上</param>
+        /// <param name="生成用文字列">生成に使う文字列</param>
+        /// <returns>作成されたパスワード</returns>
+        public static string GetPassword(int 桁数, string 生成用文字列)
+        {
+            // 長さは0以下にできない
+            if (桁数 <= 0)
+            {
+                // A length of zero or less is refused, so the password has at least one character.
+                throw new ArgumentException("桁数は1以上を指定してください");
+            }
+
+            // nullは利用できない
+            if (生成用文字列 == null)
+            {
+                // An empty character set passes this check but makes num % 0 throw
+                // DivideByZeroException.
+                throw new ArgumentNullException("生成用文字列");
+            }
+
+
+            // 生成されたパスワード結果
+            StringBuilder RetPassword = new StringBuilder();
+
+            // 取得したランダムな値を番号に直す用
+            RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
+            byte[] bytes = new byte[桁数];
+            // Each character uses one random byte from the cryptographic generator.
+            rng.GetBytes(bytes);
+
+
+            foreach (byte value in bytes)
+            {
+                int num = Convert.ToInt32(value);
+                // そのままにするとchar型以上になる可能性があるため
+                // 生成用文字列の長さで割った
+                // 余りで処理する
+                RetPassword.Append(生成用文字列[num % 生成用文字列.Length]);
+            }
+            
+            return RetPassword.ToString();
+
+        }
+    }
+}
