@@ -5,6 +5,13 @@ namespace Jaldavan.Text
 {
     public static class TextConvert
     {
+        static TextConvert()
+        {
+            // shift_jis and ISO-2022-JP come from the code page encodings, which .NET only knows
+            // once they are registered.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
         public static byte[] ToSjis(string value)
         {
 

@@ -13,6 +13,9 @@ namespace Jaldavan.Net.Mail {
 				// Created lazily without a lock, so two threads may each build a TraceSource. Both
 				// read the same configured name, so either one works.
 				if (_TraceSource == null) {
+					// Lets the source read the system.diagnostics section of the application's
+					// config file.
+					TraceConfiguration.Register();
 					_TraceSource = new TraceSource(Properties.Settings.Default.TraceSourceName);
 				}
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace Jaldavan.Net.Mail
 {
@@ -18,6 +19,7 @@ namespace Jaldavan.Net.Mail
             // be 7-bit, such as the ISO-2022-JP strings built by TextConvert.
             this._writer = new StreamWriter(stream);
             this._writer.AutoFlush = true;
+            this._writer.NewLine = "\r\n";
         }
 
         public void Write(string value)
@@ -30,8 +32,9 @@ namespace Jaldavan.Net.Mail
         {
             JaldavanNetMailTraceSource.TraceSource.TraceEvent(System.Diagnostics.TraceEventType.Verbose, 0x1, "SmtpWriter.WriteLine(string value) 開始");
             JaldavanNetMailTraceSource.TraceSource.TraceData(System.Diagnostics.TraceEventType.Verbose, 0x1, value);
-            // WriteLine ends with the writer's NewLine, which is CRLF on Windows, as SMTP needs.
-            this._writer.WriteLine(value);
+            // Every line break in the value, and the one after it, goes out as CRLF, as SMTP needs,
+            // whatever the platform's line end.
+            this._writer.WriteLine(Regex.Replace(value ?? "", "\r?\n", "\r\n"));
         }
 
         ~SmtpWriter()
