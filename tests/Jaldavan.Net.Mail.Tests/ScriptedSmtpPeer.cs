@@ -41,18 +41,26 @@ namespace Jaldavan.Net.Mail.Tests
 
         void Serve()
         {
-            try
+            while (true)
             {
-                while (true)
+                TcpClient client;
+                try
                 {
-                    using (TcpClient client = _listener.AcceptTcpClient())
+                    client = _listener.AcceptTcpClient();
+                }
+                catch (Exception)
+                {
+                    return; // stopped by Dispose
+                }
+                using (client)
+                {
+                    try
                     {
                         Converse(client.GetStream());
                     }
+                    catch (IOException) { }
                 }
             }
-            catch (SocketException) { }
-            catch (ObjectDisposedException) { }
         }
 
         void Converse(NetworkStream stream)
