@@ -50,6 +50,20 @@ namespace Jaldavan.Net.Mail.Tests
         }
 
         [Fact]
+        public void Send_WaitsForTheRestOfAReplyWrittenInTwoParts()
+        {
+            using (ScriptedSmtpPeer peer = new ScriptedSmtpPeer())
+            using (SmtpClient client = new SmtpClient("127.0.0.1", peer.Port))
+            {
+                peer.SplitEhlo = true;
+                client.Send(NewMessage());
+
+                Assert.StartsWith("EHLO [127.0.0.1]\r\nMAIL FROM:from@example.com\r\nRCPT TO:to@example.com\r\nDATA\r\n", peer.Received);
+                Assert.EndsWith("\r\nlast\r\n\r\n.\r\nQUIT\r\n", peer.Received);
+            }
+        }
+
+        [Fact]
         public void Send_RefusesNullMessageEmptyToAndARefusingReply()
         {
             using (ScriptedSmtpPeer peer = new ScriptedSmtpPeer())

@@ -31,7 +31,7 @@ namespace Jaldavan.Net.Mail
         }
         /// <summary>
         /// Returns every line of a reply; a multi-line reply is read until an entry's NextFlag is
-        /// false. If a complete line is not yet buffered, the list ends with a null entry.
+        /// false. If the connection closes before a complete line, the list ends with a null entry.
         /// </summary>
         public List<SmtpRecivedData> Read()
         {
@@ -43,18 +43,19 @@ namespace Jaldavan.Net.Mail
                     throw new ArgumentNullException("stream");
                 }
 
-                // One blocking read, then more reads while DataAvailable is true; a reply split
-                // across packets that arrive later is left for the next call.
-                this.バッファに読み取る();
                 List<SmtpRecivedData> list = new List<SmtpRecivedData>();
 
                 SmtpRecivedData data;
 
                 do
                 {
-                    // Each call consumes at most one line from the buffer, so leftover text stays
-                    // for the next Read.
+                    // Each call consumes at most one line from the buffer; while no complete line
+                    // is buffered, more is read from the stream, until the connection closes.
                     data = this.バッファの解析();
+                    while (data == null && this.バッファに読み取る() > 0)
+                    {
+                        data = this.バッファの解析();
+                    }
                     list.Add(data);
                 } while (data != null && data.NextFlag);
 
@@ -105,10 +106,11 @@ namespace Jaldavan.Net.Mail
 
         /// <summary>
         /// Appends raw stream data to the buffer as ASCII; bytes above 0x7F do not survive this
-        /// decoding.
+        /// decoding. Returns the number of bytes read, 0 once the connection has closed.
         /// </summary>
-        void バッファに読み取る()
+        int バッファに読み取る()
         {
+            int total = 0;
             JaldavanNetMailTraceSource.TraceSource.TraceEvent(System.Diagnostics.TraceEventType.Verbose, 0x1, "SmtpReader.バッファに読み取る() 開始");
             lock (this._StreamLockObject)
             {
@@ -122,6 +124,7 @@ namespace Jaldavan.Net.Mail
                         // Read blocks until the server sends something; numRead of 0 means the
                         // connection closed and appends nothing.
                         numRead = this._stream.Read(bytes, 0, bytes.Length);
+                        total += numRead;
                         string one = Encoding.ASCII.GetString(bytes, 0, numRead);
                         _BufferBuilder.Append(one);
                     }
@@ -132,6 +135,7 @@ namespace Jaldavan.Net.Mail
                 } while (_stream.DataAvailable);
             }
             JaldavanNetMailTraceSource.TraceSource.TraceEvent(System.Diagnostics.TraceEventType.Verbose, 0x1, "SmtpReader.バッファに読み取る() 終了");
+            return total;
         }
 
 
