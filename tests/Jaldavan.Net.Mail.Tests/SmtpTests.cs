@@ -32,6 +32,7 @@ namespace Jaldavan.Net.Mail.Tests
                 message.To.Add(new MailAddress("two@example.com", "日本語"));
                 message.CC.Add("cc@example.com");
                 message.Bcc.Add("bcc@example.com");
+                message.ReplyTo = new MailAddress("reply@example.com");
                 message.Headers.Add("X-Test", "本文");
 
                 client.Send(message);
@@ -43,8 +44,10 @@ namespace Jaldavan.Net.Mail.Tests
                 Assert.Contains("\r\nTo:  <to@example.com>, =?ISO-2022-JP?B?GyRCRnxLXDhsGyhC?= <two@example.com>\r\n", received);
                 Assert.Contains("\r\nSubject: =?ISO-2022-JP?B?GyRCN29MPhsoQg==?=\r\n", received);
                 Assert.Contains("\r\nCc:  <cc@example.com>\r\n", received);
+                Assert.Contains("\r\nReply-To:  <reply@example.com>\r\n", received);
+                Assert.DoesNotContain("Bcc:", received);
                 Assert.Contains("\r\nX-Test: =?ISO-2022-JP?B?GyRCS1xKOBsoQg==?=\r\n", received);
-                Assert.Contains("\r\n\u001b$BK\\J8\u001b(B\r\n..dot line\r\nlast\r\n", received);
+                Assert.Contains("\r\nContent-Transfer-Encoding: 7bit\r\n\r\n\u001b$BK\\J8\u001b(B\r\n..dot line\r\nlast\r\n", received);
                 Assert.EndsWith("\r\n.\r\nQUIT\r\n", received);
             }
         }
@@ -64,7 +67,7 @@ namespace Jaldavan.Net.Mail.Tests
         }
 
         [Fact]
-        public void Send_RefusesNullMessageEmptyToAndARefusingReply()
+        public void Send_RefusesNullMessageEmptyToAndARefusingReplyThenSendsAgain()
         {
             using (ScriptedSmtpPeer peer = new ScriptedSmtpPeer())
             using (SmtpClient client = new SmtpClient("127.0.0.1", peer.Port))
@@ -76,6 +79,10 @@ namespace Jaldavan.Net.Mail.Tests
                 NotSupportedException refused = Assert.Throws<NotSupportedException>(() => client.Send(NewMessage()));
                 Assert.Contains("501", refused.Message);
                 Assert.Contains("Bad recipient address", refused.Message);
+
+                peer.Override = line => null;
+                client.Send(NewMessage());
+                Assert.EndsWith("\r\n.\r\nQUIT\r\n", peer.Received);
             }
         }
 
@@ -96,6 +103,8 @@ namespace Jaldavan.Net.Mail.Tests
                     string received = peer.Received;
                     Match boundary = Regex.Match(received, "Content-Type: multipart/mixed; boundary=\"([A-Za-z0-9]{70})\"\r\n");
                     Assert.True(boundary.Success);
+                    Assert.Contains("Content-Transfer-Encoding: 7bit\r\n\r\n--" + boundary.Groups[1].Value + "\r\n"
+                        + "Content-Type: text/plain; charset=\"ISO-2022-JP\"\r\nContent-Transfer-Encoding: 7bit\r\n\r\n\u001b$BK\\J8", received);
                     string name = Path.GetFileName(path);
                     Assert.Contains("--" + boundary.Groups[1].Value + "\r\nContent-Type: application/octet-stream; name=\"" + name + "\"\r\n"
                         + "Content-Disposition: attachment; filename=\"" + name + "\"\r\nContent-Transfer-Encoding: base64\r\n\r\n"

@@ -59,16 +59,21 @@ namespace Jaldavan.Net.Mail
             }
         }
         /// <summary>
-        /// One message on its own connection; if sending throws, Close is skipped and the
-        /// connection stays open.
+        /// One message on its own connection, which is closed whether or not sending throws.
         /// </summary>
         public void Send(MailMessage message)
         {
             JaldavanNetMailTraceSource.TraceSource.TraceEvent(System.Diagnostics.TraceEventType.Verbose, 0x1, "SmtpClient.Send 開始");
 
-            this.Open();
-            this.BatchSend(message);
-            this.Close();
+            try
+            {
+                this.Open();
+                this.BatchSend(message);
+            }
+            finally
+            {
+                this.Close();
+            }
         }
 
         /// <summary>
@@ -115,8 +120,8 @@ namespace Jaldavan.Net.Mail
             this._transporter.MAIL(message.From.Address);
 
             List<string> AddrList = message.RcptToMailAddress;
-            // Every To, CC and Bcc address gets its own RCPT command, so Bcc recipients get the
-            // mail even though they are written to a header below.
+            // Every To, CC and Bcc address gets its own RCPT command; that is what delivers to Bcc
+            // recipients, whose addresses are written to no header.
             AddrList.ForEach(delegate(string value) { this._transporter.RCPT(value); });
 
 
@@ -130,13 +135,9 @@ namespace Jaldavan.Net.Mail
             {
                 sbData.AppendLine(string.Format("Cc: {0}", message.CC.ToSmtpString()));
             }
-            if (message.Bcc.Count > 0)
-            {
-                sbData.AppendLine(string.Format("Bcc: {0}", message.Bcc.ToSmtpString()));
-            }
             if (message.ReplyTo.Address != null)
             {
-                sbData.AppendLine(string.Format("ReplyTo: {0}", message.ReplyTo.ToSmtpString()));
+                sbData.AppendLine(string.Format("Reply-To: {0}", message.ReplyTo.ToSmtpString()));
             }
             sbData.AppendLine(string.Format("X-Mailer: Jaldavan.Net.Mail Ver1.0.0.0"));
             sbData.AppendLine("MIME-Version: 1.0");
@@ -180,6 +181,7 @@ namespace Jaldavan.Net.Mail
 
                 sbData.AppendLine(string.Format("Content-Type: multipart/mixed; boundary=\"{0}\"", Boundary));
                 sbData.AppendLine("Content-Transfer-Encoding: 7bit");
+                sbData.AppendLine("");
                 sbData.AppendLine(string.Format("--{0}", Boundary));
                  // The body part uses message.Body again, so its dot-stuffing and encoding are the
                  // same as in a single-part message.
@@ -215,11 +217,11 @@ namespace Jaldavan.Net.Mail
             JaldavanNetMailTraceSource.TraceSource.TraceEvent(System.Diagnostics.TraceEventType.Verbose, 0x1, "SmtpClient.Bodyの出力 開始");
             sbData.AppendLine("Content-Type: text/plain; charset=\"ISO-2022-JP\"");
             sbData.AppendLine("Content-Transfer-Encoding: 7bit");
+            // The blank line ends the part headers, before any body.
+            sbData.AppendLine("");
 
             if (Body == null)
             {
-                // A null body still writes the blank line that ends the part headers.
-                sbData.AppendLine("");
                 return;
             }
             //"."が行頭にある場合、".."で置き換える
@@ -227,8 +229,6 @@ namespace Jaldavan.Net.Mail
             // Dot-stuffing at line starts keeps a body line of "." from ending DATA early.
             string SafeBody = regex.Replace(Body, "..");
 
-            // No blank line is written between the part headers and the body, so the first body
-            // line follows the headers directly.
             sbData.AppendLine(TextConvert.UnicodeStringToJIS(SafeBody));
         }
 
