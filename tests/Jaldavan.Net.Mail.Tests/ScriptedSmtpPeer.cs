@@ -84,7 +84,7 @@ namespace Jaldavan.Net.Mail.Tests
                     if (command == ".")
                     {
                         inData = false;
-                        Write(stream, Override(".") ?? "250 OK queued\r\n");
+                        Write(stream, "250 OK queued\r\n");
                     }
                     continue;
                 }
