@@ -41,8 +41,8 @@ namespace Jaldavan.Security
             // nullは利用できない
             if (生成用文字列 == null)
             {
-                // An empty character set passes this check but makes num % 0 throw
-                // DivideByZeroException.
+                // An empty character set passes this check but makes the remainder by its length
+                // throw DivideByZeroException.
                 throw new ArgumentNullException("生成用文字列");
             }
 
@@ -53,13 +53,21 @@ namespace Jaldavan.Security
             // 取得したランダムな値を番号に直す用
             RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
             byte[] bytes = new byte[桁数];
-            // Each character uses one random byte from the cryptographic generator.
+            // Each character uses one random byte from the cryptographic generator, or a new
+            // draw where that byte would favour the first characters of the set.
             rng.GetBytes(bytes);
+            rng.Dispose();
 
 
             foreach (byte value in bytes)
             {
                 int num = Convert.ToInt32(value);
+                // 256を長さで割った余りの分だけ先頭の文字が出やすくなるため、
+                // その範囲に入ったバイトは偏りのない乱数で引き直す
+                if (num >= 256 - 256 % 生成用文字列.Length)
+                {
+                    num = RandomNumberGenerator.GetInt32(生成用文字列.Length);
+                }
                 // そのままにするとchar型以上になる可能性があるため
                 // 生成用文字列の長さで割った
                 // 余りで処理する

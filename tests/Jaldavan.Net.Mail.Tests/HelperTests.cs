@@ -45,6 +45,9 @@ namespace Jaldavan.Net.Mail.Tests
         {
             Assert.Matches("^[a-zA-Z0-9]{12}$", パスワード生成.GetPassword(12));
             Assert.Matches("^[xy]{40}$", パスワード生成.GetPassword(40, "xy"));
+            // A third of this set is "a", so about 1000 of 3000; a byte's remainder by 192 gives 1500.
+            string third = パスワード生成.GetPassword(3000, new string('a', 64) + new string('b', 128));
+            Assert.InRange(third.Split('a').Length - 1, 800, 1200);
             Assert.Matches("^[a-zA-Z0-9]{70}$", MimeMultipart.CreateBoundary());
 
             Assert.Throws<ArgumentException>(() => パスワード生成.GetPassword(0));

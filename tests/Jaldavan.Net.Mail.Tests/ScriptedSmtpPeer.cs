@@ -23,6 +23,9 @@ namespace Jaldavan.Net.Mail.Tests
         /// <summary>Writes the EHLO reply in two writes, 200 ms apart.</summary>
         public bool SplitEhlo;
 
+        /// <summary>Closes each connection at once, with no greeting.</summary>
+        public bool HangUp;
+
         public ScriptedSmtpPeer()
         {
             _listener.Start();
@@ -65,6 +68,10 @@ namespace Jaldavan.Net.Mail.Tests
 
         void Converse(NetworkStream stream)
         {
+            if (HangUp)
+            {
+                return;
+            }
             Write(stream, "220 localhost ready\r\n");
             StringBuilder line = new StringBuilder();
             bool inData = false;

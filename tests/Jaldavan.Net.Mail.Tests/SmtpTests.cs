@@ -178,6 +178,9 @@ namespace Jaldavan.Net.Mail.Tests
             using (SmtpTransporter transporter = new SmtpTransporter("127.0.0.1", peer.Port))
             {
                 Assert.Throws<NotSupportedException>(() => transporter.EHLO());
+                peer.HangUp = true;
+                Assert.Throws<NotSupportedException>(() => transporter.Open());
+                peer.HangUp = false;
                 transporter.Open();
                 Assert.Throws<NotSupportedException>(() => transporter.MAIL("a@example.com"));
                 transporter.EHLO();

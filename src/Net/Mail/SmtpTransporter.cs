@@ -102,7 +102,7 @@ namespace Jaldavan.Net.Mail {
 		/// <summary>
 		/// Only allowed from the before-connection state. On success the state moves to
 		/// after-connection; if the greeting is not 220 the socket stays open, but the state does
-		/// not change.
+		/// not change, and the next Open closes it before it connects again.
 		/// </summary>
 		public void Open() {
 			JaldavanNetMailTraceSource.TraceSource.TraceEvent(TraceEventType.Verbose, 1, "SmtpTransporter.Open() 開始");
@@ -115,6 +115,7 @@ namespace Jaldavan.Net.Mail {
 				throw new NotSupportedException("コネクション前状態でなければOpen出来ないので、エラーとする");
 			}
 
+			if (コネクション != null) { コネクション.Close(); }
 			// The TcpClient constructor resolves and connects at once, so DNS or socket errors
 			// come out of Open itself.
 			コネクション = new TcpClient(Host, Port);
@@ -127,7 +128,7 @@ namespace Jaldavan.Net.Mail {
 			List<SmtpRecivedData> 応答 = リーダ.Read();
 
 			if (応答 == null) { throw new NotSupportedException("応答がありませんでした"); }
-			if (応答.Count == 0) { throw new NotSupportedException("応答がありませんでした"); }
+			if (応答.Count == 0 || 応答[0] == null) { throw new NotSupportedException("応答がありませんでした"); }
 			// Only the first reply line's code is checked; the code is the same on every line of a
 			// multi-line reply.
 			if (応答[0].StatusCode == 220) {
@@ -153,7 +154,7 @@ namespace Jaldavan.Net.Mail {
 			List<SmtpRecivedData> 応答 = リーダ.Read();
 
 			if (応答 == null) { throw new NotSupportedException("応答がありませんでした"); }
-			if (応答.Count == 0) { throw new NotSupportedException("応答がありませんでした"); }
+			if (応答.Count == 0 || 応答[0] == null) { throw new NotSupportedException("応答がありませんでした"); }
 			if (応答[0].StatusCode == 250) {
 				ステート = SmtpState.メールトランザクション前;
 			} else {
@@ -177,7 +178,7 @@ namespace Jaldavan.Net.Mail {
 			List<SmtpRecivedData> 応答 = リーダ.Read();
 
 			if (応答 == null) { throw new NotSupportedException("応答がありませんでした"); }
-			if (応答.Count == 0) { throw new NotSupportedException("応答がありませんでした"); }
+			if (応答.Count == 0 || 応答[0] == null) { throw new NotSupportedException("応答がありませんでした"); }
 			if (応答[0].StatusCode == 250) {
 				ステート = SmtpState.メールトランザクション前;
 			} else {
@@ -203,7 +204,7 @@ namespace Jaldavan.Net.Mail {
 			List<SmtpRecivedData> 応答 = リーダ.Read();
 
 			if (応答 == null) { throw new NotSupportedException("応答がありませんでした"); }
-			if (応答.Count == 0) { throw new NotSupportedException("応答がありませんでした"); }
+			if (応答.Count == 0 || 応答[0] == null) { throw new NotSupportedException("応答がありませんでした"); }
 			if (応答[0].StatusCode == 250) {
 				ステート = SmtpState.メールトランザクション開始後;
 			} else {
@@ -229,7 +230,7 @@ namespace Jaldavan.Net.Mail {
 			List<SmtpRecivedData> 応答 = リーダ.Read();
 
 			if (応答 == null) { throw new NotSupportedException("応答がありませんでした"); }
-			if (応答.Count == 0) { throw new NotSupportedException("応答がありませんでした"); }
+			if (応答.Count == 0 || 応答[0] == null) { throw new NotSupportedException("応答がありませんでした"); }
 			if (応答[0].StatusCode == 250) {
 				ステート = SmtpState.RCPT後;
 			} else {
@@ -253,15 +254,16 @@ namespace Jaldavan.Net.Mail {
 			List<SmtpRecivedData> 応答 = リーダ.Read();
 
 			if (応答 == null) { throw new NotSupportedException("応答がありませんでした"); }
-			if (応答.Count == 0) { throw new NotSupportedException("応答がありませんでした"); }
+			if (応答.Count == 0 || 応答[0] == null) { throw new NotSupportedException("応答がありませんでした"); }
 			// 354 means the server is ready for message text; any other code stops the call before
 			// the body is sent.
 			if (応答[0].StatusCode != 354) {
 				throw new NotSupportedException(応答[0].ToString());
 			}
 
-			// The body is written as it stands: lines starting with "." are not dot-stuffed. A
-			// body containing a lone "." line would end the message early.
+			// The body is written as it stands: lines starting with "." are not dot-stuffed here,
+			// so the caller stuffs them, as SmtpClient does; a lone "." line would end the message
+			// early.
 			ライタ.WriteLine(rawdata);
 			// A line with just "." ends the message text; the final reply is only read after it.
 			ライタ.WriteLine(".");
@@ -269,7 +271,7 @@ namespace Jaldavan.Net.Mail {
 			応答 = リーダ.Read();
 
 			if (応答 == null) { throw new NotSupportedException("応答がありませんでした"); }
-			if (応答.Count == 0) { throw new NotSupportedException("応答がありませんでした"); }
+			if (応答.Count == 0 || 応答[0] == null) { throw new NotSupportedException("応答がありませんでした"); }
 			if (応答[0].StatusCode == 250) {
 				// After the message is accepted, the state returns to before-transaction, so the
 				// same connection can start a new MAIL.
@@ -295,7 +297,7 @@ namespace Jaldavan.Net.Mail {
 			List<SmtpRecivedData> 応答 = リーダ.Read();
 
 			if (応答 == null) { throw new NotSupportedException("応答がありませんでした"); }
-			if (応答.Count == 0) { throw new NotSupportedException("応答がありませんでした"); }
+			if (応答.Count == 0 || 応答[0] == null) { throw new NotSupportedException("応答がありませんでした"); }
 			if (応答[0].StatusCode == 221) {
 				ステート = SmtpState.コネクション前;
 			} else {
@@ -323,8 +325,8 @@ namespace Jaldavan.Net.Mail {
 		}
 
 		protected virtual void Dispose(bool disposing) {
-			// The finally block resets the fields and state even if QUIT throws, so a later Open
-			// can run; the exception still reaches the caller.
+			// The finally block closes the connection and resets the fields and state even if QUIT
+			// throws, so a later Open can run; the exception still reaches the caller.
 			try {
 				// From the finalizer nothing is sent or closed, because the streams may already be
 				// finalized; only the fields are cleared.
@@ -341,6 +343,7 @@ namespace Jaldavan.Net.Mail {
 					if (コネクション != null) { コネクション.Close(); }
 				}
 			} finally {
+				if (disposing && コネクション != null) { コネクション.Close(); }
 				コネクション = null;
 				ストリーム = null;
 				リーダ = null;
