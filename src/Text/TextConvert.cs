@@ -52,9 +52,9 @@ namespace Jaldavan.Text
                 throw new ArgumentNullException("value");
             }
 
-            Encoding sjisEnc = Encoding.GetEncoding("ISO-2022-JP");
+            Encoding jisEnc = Encoding.GetEncoding("ISO-2022-JP");
 
-            byte[] bytes = sjisEnc.GetBytes(value);
+            byte[] bytes = jisEnc.GetBytes(value);
 
 
             // Each byte becomes one char of the same value, so the result can be turned back into

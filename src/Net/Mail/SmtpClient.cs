@@ -170,14 +170,14 @@ namespace Jaldavan.Net.Mail
 
                 string body = message.Body == null ? "" : message.Body;
                 
-                string TokenCheckHandler = TextConvert.UnicodeStringToJIS(body);
+                string JisBody = TextConvert.UnicodeStringToJIS(body);
                 string Boundary;
                 // A new boundary is drawn until neither the body nor any attachment holds "--"
                 // plus the boundary, so no part can end early.
                 do
                 {
                     Boundary = MimeMultipart.CreateBoundary();
-                } while (TokenCheckHandler.Contains("--" + Boundary) || ConvertAttachFiles.FindAll(delegate(string value){ return value.Contains("--" + Boundary); }).Count > 0);
+                } while (JisBody.Contains("--" + Boundary) || ConvertAttachFiles.FindAll(delegate(string value){ return value.Contains("--" + Boundary); }).Count > 0);
 
                 sbData.AppendLine(string.Format("Content-Type: multipart/mixed; boundary=\"{0}\"", Boundary));
                 sbData.AppendLine("Content-Transfer-Encoding: 7bit");
