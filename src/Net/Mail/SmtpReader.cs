@@ -114,8 +114,8 @@ namespace Jaldavan.Net.Mail
             JaldavanNetMailTraceSource.TraceSource.TraceEvent(System.Diagnostics.TraceEventType.Verbose, 0x1, "SmtpReader.バッファに読み取る() 開始");
             lock (this._StreamLockObject)
             {
-                // 0x7d0 is a 2000-byte read chunk; longer replies are gathered by looping.
-                byte[] bytes = new byte[0x7d0];
+                // A 2000-byte read chunk; longer replies are gathered by looping.
+                byte[] bytes = new byte[2000];
                 int numRead = 0;
                 do
                 {
