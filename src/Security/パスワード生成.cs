@@ -61,7 +61,7 @@ namespace Jaldavan.Security
 
             foreach (byte value in bytes)
             {
-                int num = Convert.ToInt32(value);
+                int num = value;
                 // 256を長さで割った余りの分だけ先頭の文字が出やすくなるため、
                 // その範囲に入ったバイトは偏りのない乱数で引き直す
                 if (num >= 256 - 256 % 生成用文字列.Length)

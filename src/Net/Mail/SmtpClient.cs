@@ -139,7 +139,7 @@ namespace Jaldavan.Net.Mail
             {
                 sbData.AppendLine(string.Format("Reply-To: {0}", message.ReplyTo.ToSmtpString()));
             }
-            sbData.AppendLine(string.Format("X-Mailer: Jaldavan.Net.Mail Ver1.0.0.0"));
+            sbData.AppendLine("X-Mailer: Jaldavan.Net.Mail Ver1.0.0.0");
             sbData.AppendLine("MIME-Version: 1.0");
 
             // Every custom header value is encoded as an encoded word, even when it is plain
@@ -192,7 +192,7 @@ namespace Jaldavan.Net.Mail
                      sbData.AppendLine(string.Format("--{0}", Boundary));
                      sbData.AppendLine(string.Format("Content-Type: application/octet-stream; name=\"{0}\"", Path.GetFileName(message.AttachFiles[ii])));
                      sbData.AppendLine(string.Format("Content-Disposition: attachment; filename=\"{0}\"", Path.GetFileName(message.AttachFiles[ii])));
-                     sbData.AppendLine(string.Format("Content-Transfer-Encoding: base64",Boundary));
+                     sbData.AppendLine("Content-Transfer-Encoding: base64");
                      sbData.AppendLine("");
                      sbData.AppendLine(ConvertAttachFiles[ii]);
                  }
