@@ -340,7 +340,6 @@ namespace Jaldavan.Net.Mail {
 					if (リーダ != null) { リーダ.Dispose(); }
 					if (ライタ != null) { ライタ.Dispose(); }
 					if (ストリーム != null) { ストリーム.Close(); }
-					if (コネクション != null) { コネクション.Close(); }
 				}
 			} finally {
 				if (disposing && コネクション != null) { コネクション.Close(); }
